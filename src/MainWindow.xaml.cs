@@ -189,14 +189,14 @@ public partial class MainWindow : Window
         {
             string root = Path.GetFullPath(preferences.GameDirectory);
             using var profile = Storage.LockProfile(root);
-            await new FabricClient(config).Prepare(root, selection, progress, token, online: false);
+            await new FabricClient(config).Prepare(root, selection, progress, token, stageForPlay: false);
             // Preferences is a record copied with `with` and assigned only after Save succeeds. A
             // failing Save leaves the in-memory settings unchanged.
             var selected = preferences with { EnabledMods = selection };
             selected.Save();
             preferences = selected;
             SetState(new ProgressState(selection.Length == 0 ? "Моды отключены" : "Моды готовы",
-                detail: selection.Length == 0
+                Detail: selection.Length == 0
                     ? "Игра запустится без загрузчика модов."
                     : "Нажмите «Играть», чтобы запустить выбранные моды."));
         });
@@ -239,16 +239,16 @@ public partial class MainWindow : Window
         journal.Add($"Метаданные Mojang проверены. Требуется Java {major} x64.");
         var installation = await Game.Install(root, manifest, config.ResourcePack, progress, token);
         string java = await Java.Resolve(root, preferences, major, progress, token);
-        // Mod preparation may go online only when playing. Applying mods from the mods dialog
-        // always passes online: false.
+        // Mods are staged for a launch only when playing; otherwise, as from the mods dialog, the
+        // call only fills the caches.
         var fabric = await new FabricClient(config).Prepare(root, preferences.EnabledMods ?? [],
-            progress, token, online: play);
+            progress, token, stageForPlay: play);
         try
         {
             journal.Add("Файлы клиента, ресурсы и Java проверены.");
             if (!play)
             {
-                SetState(new("Игра готова", detail:
+                SetState(new("Игра готова", Detail:
                     "Файлы Minecraft и Java проверены."));
                 return;
             }
@@ -257,7 +257,7 @@ public partial class MainWindow : Window
             token.ThrowIfCancellationRequested();
 
             var session = await accounts.GameSession(token);
-            SetState(new("Запуск", detail: "Открываем Minecraft Java Edition."));
+            SetState(new("Запуск", Detail: "Открываем Minecraft Java Edition."));
             Directory.CreateDirectory(Path.Combine(root, "logs"));
             using var process = Process.Start(Game.CreateProcess(java, root, installation,
                 preferences, config, session, fabric))
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
             if (await Task.WhenAny(exited, Task.Delay(2_500)) != exited)
             {
                 journal.Add("Процесс Minecraft запущен.");
-                SetState(new("Игра запущена", detail: config.Server.IsSet
+                SetState(new("Игра запущена", Detail: config.Server.IsSet
                     ? "Открываем Nordenix через Quick Play."
                     : "Адрес сервера не задан. Откроется меню Minecraft."));
             }
@@ -308,7 +308,7 @@ public partial class MainWindow : Window
         operation = source;
         lastError = "Ошибок нет";
         UpdateControls();
-        SetState(new(name, detail: "Подготавливаем операцию."), inProgress: true);
+        SetState(new(name, Detail: "Подготавливаем операцию."), inProgress: true);
         journal.Add($"{name} начат.");
         var progress = new Progress<ProgressState>(state =>
         {
@@ -325,7 +325,7 @@ public partial class MainWindow : Window
         {
             journal.Add("Операция отменена.");
             SetState(new("Отменено",
-                detail: "При повторной проверке готовые файлы будут использованы."));
+                Detail: "При повторной проверке готовые файлы будут использованы."));
         }
         catch (Exception caught) { Fail(caught); }
         finally
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
         string detail = Errors.Message(error);
         lastError = $"{stage} · {detail}";
         journal.Add($"Ошибка на этапе «{stage}». {detail}");
-        SetState(new("Нужны действия", detail: detail));
+        SetState(new("Нужны действия", Detail: detail));
     }
 
     private void Try(Action action)
@@ -373,7 +373,7 @@ public partial class MainWindow : Window
     {
         operation?.Cancel();
         CancelButton.IsEnabled = false;
-        SetState(new("Отмена", detail: "Завершаем текущие операции с файлами."),
+        SetState(new("Отмена", Detail: "Завершаем текущие операции с файлами."),
             inProgress: true);
     }
 
