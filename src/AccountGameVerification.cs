@@ -23,7 +23,7 @@ internal static class AccountGameVerification
                 throw new InvalidOperationException(name);
             Line("PASS " + name);
         }
-        var progress = new Reporter(state => { if (state.Fraction is 1.0 or null) Line(state.Stage + " " + state.Detail); });
+        var progress = new Verification.Reporter(state => { if (state.Fraction is 1.0 or null) Line(state.Stage + " " + state.Detail); });
         var token = CancellationToken.None;
         var config = Config.Load();
         var preferences = Preferences.Load();
@@ -40,14 +40,14 @@ internal static class AccountGameVerification
         var major = (int)version["javaVersion"]!["majorVersion"]!;
         var installation = await Game.Install(root, version, config.ResourcePack, progress, token);
         var java = await Java.Resolve(root, preferences, major, progress, token);
-        Check(true, $"Profile prepared with Java {major}");
+        Line($"PASS profile prepared with Java {major}");
         string[] mods = preferences.EnabledMods ?? [];
         using var fabric = await new FabricClient(config).Prepare(root, mods, progress, token, stageForPlay: true);
         Check((fabric is null) == (mods.Length == 0), $"{mods.Length} chosen mods staged");
         Directory.CreateDirectory(Path.Combine(root, "logs"));
         using var game = Process.Start(Game.CreateProcess(java, root, installation, preferences, config, session, fabric))!;
+        // A journal of its own, without the profile's log, so only this run's output counts.
         var journal = new Journal();
-        journal.UseProfile(root);
         var output = journal.Drain(game);
         // The client counts as started once the journal has recognised its start line; the game
         // is ended either way, at the latest after three minutes.
@@ -60,13 +60,5 @@ internal static class AccountGameVerification
         await output;
         Check(started, "Minecraft started with the account's game session");
         Line("PASS all account game checks");
-    }
-
-    /// <summary>
-    /// Calls the action on the reporting thread, so report lines are written in order.
-    /// </summary>
-    private sealed class Reporter(Action<ProgressState> action) : IProgress<ProgressState>
-    {
-        public void Report(ProgressState value) => action(value);
     }
 }

@@ -332,7 +332,7 @@ namespace Nordenix
         /// Calls the action directly on the reporting thread, with no synchronization-context
         /// posting, so report lines are written in order.
         /// </summary>
-        private sealed class Reporter(Action<ProgressState> action) : IProgress<ProgressState>
+        internal sealed class Reporter(Action<ProgressState> action) : IProgress<ProgressState>
         {
             public void Report(ProgressState value) => action(value);
         }
