@@ -189,6 +189,7 @@ public partial class MainWindow : Window
         {
             string root = Path.GetFullPath(preferences.GameDirectory);
             using var profile = Storage.LockProfile(root);
+            // Without staging Prepare only fills the caches and returns null: nothing to dispose.
             await new FabricClient(config).Prepare(root, selection, progress, token, stageForPlay: false);
             // Preferences is a record copied with `with` and assigned only after Save succeeds. A
             // failing Save leaves the in-memory settings unchanged.
