@@ -13,16 +13,7 @@ internal static class AccountGameVerification
     /// </summary>
     internal static async Task Run(string directory)
     {
-        Directory.CreateDirectory(directory);
-        var report = Path.Combine(directory, "game-verification.txt");
-        File.WriteAllText(report, "");
-        void Line(string result) => File.AppendAllText(report, result + Environment.NewLine);
-        void Check(bool condition, string name)
-        {
-            if (!condition)
-                throw new InvalidOperationException(name);
-            Line("PASS " + name);
-        }
+        var (Line, Check) = Verification.Open(directory, "game-verification.txt");
         var progress = new Verification.Reporter(state => { if (state.Fraction is 1.0 or null) Line(state.Stage + " " + state.Detail); });
         var token = CancellationToken.None;
         var config = Config.Load();

@@ -153,16 +153,7 @@ namespace Nordenix
         /// </summary>
         internal static async Task Run(string directory)
         {
-            Directory.CreateDirectory(directory);
-            var report = Path.Combine(directory, "verification.txt");
-            File.WriteAllText(report, "");
-            void Line(string result) => File.AppendAllText(report, result + Environment.NewLine);
-            void Check(bool condition, string name)
-            {
-                if (!condition)
-                    throw new InvalidOperationException(name);
-                Line("PASS " + name);
-            }
+            var (Line, Check) = Open(directory, "verification.txt");
             void Report(ProgressState state)
             {
                 // Only finished (1.0) or indeterminate (null) progress reaches the report, which
@@ -326,6 +317,25 @@ namespace Nordenix
                     Line("PASS desktop window opened and closed");
                 }
             }
+        }
+
+        /// <summary>
+        /// Truncates the report file and returns its writers: Line appends a line, Check throws
+        /// when its condition fails and otherwise appends "PASS name".
+        /// </summary>
+        internal static (Action<string> Line, Action<bool, string> Check) Open(string directory, string file)
+        {
+            Directory.CreateDirectory(directory);
+            var report = Path.Combine(directory, file);
+            File.WriteAllText(report, "");
+            void Line(string result) => File.AppendAllText(report, result + Environment.NewLine);
+            void Check(bool condition, string name)
+            {
+                if (!condition)
+                    throw new InvalidOperationException(name);
+                Line("PASS " + name);
+            }
+            return (Line, Check);
         }
 
         /// <summary>
