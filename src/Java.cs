@@ -60,8 +60,8 @@ static partial class Java
         progress.Report(new("Подготовка", null, $"Проверка Java {major} x64"));
         if (!string.IsNullOrWhiteSpace(settings.Java))
         {
-            var inherited = Path.GetFullPath(settings.Java);
-            if (await Compatible(inherited, major, token)) return inherited;
+            var chosen = Path.GetFullPath(settings.Java);
+            if (await Compatible(chosen, major, token)) return chosen;
             // An explicit choice never falls back to automatic lookup.
             throw new UserError($"Выбранная Java несовместима. Выберите java.exe от Java {major} x64 или очистите путь для автоматической установки.");
         }
@@ -75,18 +75,18 @@ static partial class Java
         progress.Report(new("Подготовка", null, $"Поиск Eclipse Temurin {major} x64"));
         var api = "https://api.adoptium.net/v3/assets/latest/" + major + "/hotspot?architecture=x64&image_type=jdk&os=windows&vendor=eclipse";
         var metadata = (await Net.Json(api, token)).AsArray();
-        var package = metadata.Select(x => x?["binary"])
+        var binary = metadata.Select(x => x?["binary"])
             .FirstOrDefault(x => x?["architecture"]?.GetValue<string>() == "x64" && x["os"]?.GetValue<string>() == "windows" && x["image_type"]?.GetValue<string>() == "jdk")
             ?? throw new UserError($"Temurin Java {major} x64 временно недоступна. Установите её вручную и выберите java.exe.");
-        var package2 = package["package"];
-        var sha = Metadata.Str(package2, "checksum");
+        var package = binary["package"];
+        var sha = Metadata.Str(package, "checksum");
         if (!Net.IsHash(sha, 64)) throw new UserError("Adoptium не предоставил SHA-256. Повторите попытку позже.");
         // Cached under its checksum, so a matching archive can be reused.
         var archive = Path.Combine(runtime, "cache", sha.ToLowerInvariant() + ".zip");
-        var size = (long)package2["size"]!;
+        var size = (long)package["size"]!;
         // The cap is 600 MiB, which is 629,145,600 bytes.
         if (size is <= 0 or > 600 * 1024 * 1024) throw new UserError("Неожиданный размер архива Java.");
-        var download = new Transfer(Metadata.Str(package2, "link"), archive, sha, size, true, false);
+        var download = new Transfer(Metadata.Str(package, "link"), archive, sha, size, true, false);
         var clock = Stopwatch.StartNew();
         // Starting at -300 makes the first callback report at once, since 0 - (-300) ≥ 250.
         long bytes = 0, last = -300;

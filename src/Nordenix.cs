@@ -56,8 +56,8 @@ namespace Nordenix
                     request.Write([1, 0]);
                     await stream.WriteAsync(request.ToArray(), timeout.Token).ConfigureAwait(false);
                 }
-                var handshake = await ReadPacket(stream, 2097152, timeout.Token).ConfigureAwait(false);
-                using var response = new MemoryStream(handshake);
+                var reply = await ReadPacket(stream, 2097152, timeout.Token).ConfigureAwait(false);
+                using var response = new MemoryStream(reply);
                 if (await ReadVarInt(response, timeout.Token).ConfigureAwait(false) != 0)
                     throw new InvalidDataException();
                 var length = await ReadVarInt(response, timeout.Token).ConfigureAwait(false);
@@ -65,7 +65,7 @@ namespace Nordenix
                 // bytes are treated as a malformed reply.
                 if (length < 1 || length != response.Length - response.Position)
                     throw new InvalidDataException();
-                var json = JsonNode.Parse(handshake.AsSpan((int)response.Position, length))!;
+                var json = JsonNode.Parse(reply.AsSpan((int)response.Position, length))!;
                 // A missing or negative count becomes 0. A max of 0 hides the player count in the
                 // result.
                 var online = Math.Max(0, (int?)json["players"]?["online"] ?? 0);
@@ -84,10 +84,10 @@ namespace Nordenix
                 if (!answer.AsSpan().SequenceEqual(ping.AsSpan(1)))
                     throw new InvalidDataException();
                 var latency = $"{Stopwatch.GetElapsedTime(probe).TotalMilliseconds:F0} мс";
-                var versions = (max > 0 ? $" · {online}/{max} игроков" : "");
+                var players = max > 0 ? $" · {online}/{max} игроков" : "";
                 // When the protocol differs from the 777 sent in the handshake, the latency is
                 // replaced by the version notice.
-                return protocol == 777 ? "В сети" + versions + " · " + latency : "В сети" + versions + " · другая версия";
+                return protocol == 777 ? "В сети" + players + " · " + latency : "В сети" + players + " · другая версия";
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested)
             {
