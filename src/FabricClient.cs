@@ -74,7 +74,7 @@ internal sealed partial class FabricClient {
     internal async Task<FabricLaunch?> Prepare(string root, string[] selected, IProgress<ProgressState> progress, CancellationToken token, bool stageForPlay = false) {
         if (selected.Length == 0) return null;
         var profile = Storage.Read<FabricProfile>(Path.Combine(AppContext.BaseDirectory, "fabric-profile.json"));
-        if (profile?.GameVersion != "26.3" || profile.MainClass != "net.fabricmc.loader.impl.launch.knot.KnotClient") throw new UserError("Профиль Fabric отсутствует или несовместим. Переустановите лаунчер Nordenix.");
+        if (profile?.GameVersion != Game.VersionId || profile.MainClass != "net.fabricmc.loader.impl.launch.knot.KnotClient") throw new UserError("Профиль Fabric отсутствует или несовместим. Переустановите лаунчер Nordenix.");
         progress.Report(new ProgressState("Проверка списка модов", null, "Обновляем разрешённые моды Nordenix"));
         var mods = Resolve(await Catalog(token), selected);
         var libraries = Path.Combine(root, "fabric", "libraries");

@@ -45,7 +45,7 @@ sealed class Journal
     internal string Text() { lock (gate) return string.Join(Environment.NewLine, entries); }
     internal string Report(string stage, string category)
     {
-        return $"Nordenix {LauncherUpdate.CurrentVersion}\r\nMinecraft 26.3\r\nWindows {Environment.OSVersion.Version} x64\r\nЭтап — {stage}\r\nДиагностика — {category}";
+        return $"Nordenix {LauncherUpdate.CurrentVersion}\r\nMinecraft {Game.VersionId}\r\nWindows {Environment.OSVersion.Version} x64\r\nЭтап — {stage}\r\nДиагностика — {category}";
     }
 
     internal async Task<string?> Drain(Process process)

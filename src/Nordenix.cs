@@ -250,7 +250,7 @@ namespace Nordenix
                 var version = await Game.ReadVersion(root, new Reporter(_ => { }), CancellationToken.None);
                 var major = (int)version["javaVersion"]!["majorVersion"]!;
                 Check(major == 25 && Metadata.Str(version["javaVersion"], "component") == "java-runtime-epsilon", "Official 26.3 metadata, Java 25");
-                var client = Path.Combine(root, "versions", "26.3", "26.3.jar");
+                var client = Path.Combine(root, "versions", Game.VersionId, Game.VersionId + ".jar");
                 var transfer = Transfer.From(version["downloads"]!["client"]!, client);
                 using (var cancel = new CancellationTokenSource())
                 {
