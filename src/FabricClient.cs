@@ -104,5 +104,3 @@ internal sealed partial class FabricClient {
     /// </summary>
     [GeneratedRegex(@"\A[a-z][a-z0-9_-]{1,63}\z")] private static partial Regex ModId();
 }
-
-internal sealed record Installation(JsonNode Version, string Assets, string Natives, string ClassPath, string LogConfig, string Index);
